@@ -546,8 +546,15 @@ namespace OBDAVIO.MyridasInstaller.V10
             if (EventLog.Exists("MyridasInstaller"))
             {
                 EventLog event_log = new EventLog("MyridasInstaller");
-                event_log.MaximumKilobytes = 10240;
-                event_log.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 7);
+                try
+                {
+                    event_log.MaximumKilobytes = 10240;
+                    event_log.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 7);
+                }
+                catch (NotSupportedException)
+                {
+                    // Mono's event logs have no size or overflow policy; the log is still cleared.
+                }
                 try
                 {
                     event_log.Clear();

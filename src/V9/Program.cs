@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
+using OBDAVIO.MyridasInstaller.V10;
 
 namespace OBDAVIO.MyridasInstaller.V9
 {
