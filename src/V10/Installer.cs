@@ -139,7 +139,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                 case 86:
                 case 91:
                 case 96:
-                    if (Installer.DecryptedRegistrationKeys[0] == null)
+                    if (String.IsNullOrEmpty(Installer.DecryptedRegistrationKeys[0]))
                     {
                         return false;
                     }
@@ -171,7 +171,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                 case 87:
                 case 92:
                 case 97:
-                    if (Installer.DecryptedRegistrationKeys[1] == null)
+                    if (String.IsNullOrEmpty(Installer.DecryptedRegistrationKeys[1]))
                     {
                         return false;
                     }
@@ -203,7 +203,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                 case 88:
                 case 93:
                 case 98:
-                    if (Installer.DecryptedRegistrationKeys[2] == null)
+                    if (String.IsNullOrEmpty(Installer.DecryptedRegistrationKeys[2]))
                     {
                         return false;
                     }
@@ -235,7 +235,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                 case 89:
                 case 94:
                 case 99:
-                    if (Installer.DecryptedRegistrationKeys[3] == null)
+                    if (String.IsNullOrEmpty(Installer.DecryptedRegistrationKeys[3]))
                     {
                         return false;
                     }
@@ -267,7 +267,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                 case 90:
                 case 95:
                 case 100:
-                    if (Installer.DecryptedRegistrationKeys[4] == null)
+                    if (String.IsNullOrEmpty(Installer.DecryptedRegistrationKeys[4]))
                     {
                         return false;
                     }
@@ -736,7 +736,7 @@ namespace OBDAVIO.MyridasInstaller.V10
             }
 
             //now compare the registry to the CNK on this machine
-            FileInfo fi = new FileInfo(String.Format("{0}{1}", InstallStructurePath, ("\\modules\\Copy to eEntrprs\\Myridas.cnk")));
+            FileInfo fi = new FileInfo(String.Format("{0}{1}", InstallStructurePath, ("\\Modules\\Copy to eEntrprs\\Myridas.cnk")));
             if (fi.Exists)
             {
                 if (size != fi.Length)

@@ -1,0 +1,1 @@
+-- SQL messages of the modules, added to master before the first install. None are known yet.
