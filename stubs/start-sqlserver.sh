@@ -10,25 +10,14 @@ data=${1:-$here/../.sqldata}
 password=${SA_PASSWORD:-StandIn#1}
 driver=$(ls /usr/lib/*/odbc/libtdsodbc.so | head -n 1)
 
-cat > /etc/odbcinst.ini <<INI
-[SQL Server]
-Description=FreeTDS ODBC driver
-Driver=$driver
-UsageCount=1
-INI
-cat > /etc/odbc.ini <<INI
-[Dynamics]
-Driver=SQL Server
-Server=127.0.0.1
-Port=1433
-TDS_Version=7.4
-INI
+printf '[SQL Server]\nDescription=FreeTDS ODBC driver\nDriver=%s\n' "$driver" | odbcinst -i -d -r >/dev/null
+printf '[Dynamics]\nDriver=SQL Server\nServer=127.0.0.1\nPort=1433\nTDS_Version=7.4\n' | odbcinst -i -s -l -r >/dev/null
 reg="/etc/mono/registry/LocalMachine/software/odbc/odbc.ini/odbc data sources"
 mkdir -p "$reg"
 printf '<values>\n<value name="Dynamics"\ntype="string">SQL Server</value>\n</values>\n' > "$reg/values.xml"
 
 dotnet build -nologo -v q "$here/SqlServerStandIn/SqlServerStandIn.csproj" -o "$here/SqlServerStandIn/bin/out" >/dev/null
-pkill -f SqlServerStandIn.exe || true
+pkill -f SqlServerStandIn.exe && sleep 1 || true
 mkdir -p "$data"
 nohup mono "$here/SqlServerStandIn/bin/out/SqlServerStandIn.exe" "$data" "$password" "$here/seed.sql" > "$data/standin.log" 2>&1 &
 for i in $(seq 1 60); do

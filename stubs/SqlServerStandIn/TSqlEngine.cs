@@ -466,7 +466,6 @@ namespace SqlServerStandIn
         {
             List<Tok> x = Translate(t);
             string sql = string.Join(" ", x.Select(k => k.ToString())).Replace(" . ", ".");
-            if (Environment.GetEnvironmentVariable("STANDIN_TRACE") != null) Console.WriteLine(sql + " -- " + string.Join(",", p.Select(kv => kv.Key + "=" + kv.Value + ":" + (kv.Value == null ? "" : kv.Value.GetType().Name))));
             try
             {
                 using (SqliteCommand cmd = new SqliteCommand(sql, conn))

@@ -96,7 +96,6 @@ namespace SqlServerStandIn
                         case 0x10: if (!Login(msg)) return; break;
                         case 0x01: Batch(msg); break;
                         case 0x03: Rpc(msg); break;
-                        case 0x0E: reply = new TokenWriter(this); reply.Done(0xFD, 0, 0, 0); Send(reply); break;
                         case 0x06: reply = new TokenWriter(this); reply.Done(0xFD, 0x20, 0, 0); Send(reply); break;
                         default: throw new IOException("unknown TDS packet type " + type);
                     }
@@ -262,7 +261,7 @@ namespace SqlServerStandIn
             if (nameLength == 0xFFFF)
             {
                 ushort id = r.UShort();
-                proc = id == 10 ? "sp_executesql" : id == 11 ? "sp_prepare" : id == 13 ? "sp_prepexec" : "proc id " + id;
+                proc = id == 10 ? "sp_executesql" : "proc id " + id;
             }
             else proc = r.Chars(nameLength);
             r.UShort();
