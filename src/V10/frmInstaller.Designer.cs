@@ -190,7 +190,7 @@ namespace OBDAVIO.MyridasInstaller.V10
             this.MaximizeBox = false;
             this.Name = "frmInstaller";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-            this.Text = "Myridas Installer";
+            this.Text = "SQL Modules Installer";
             this.ResumeLayout(false);
         }
 

@@ -117,9 +117,11 @@ namespace OBDAVIO.MyridasInstaller.V10
             }
         }
 
+        private const string Caption = "SQL Modules Installer";
+
         private static void Tell(string text)
         {
-            MessageBox.Show(text, "Myridas Installer", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            MessageBox.Show(text, Caption, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         }
 
         #region Terms
@@ -391,15 +393,15 @@ namespace OBDAVIO.MyridasInstaller.V10
         {
             string company = SelectedCompany();
             if (company == null) return;
-            if (MessageBox.Show(string.Format("Remove Myridas from company {0}?", company), "Myridas Installer", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            if (MessageBox.Show(string.Format("Remove the SQL modules from company {0}?", company), Caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             Installer.InstallToCompany = company;
             Cursor = Cursors.WaitCursor;
             bool removed = Installer.RemoveCompany();
             Cursor = Cursors.Default;
             if (removed)
-                MessageBox.Show(string.Format("Myridas was removed from company {0}.", company), "Myridas Installer", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(string.Format("The SQL modules were removed from company {0}.", company), Caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
             else
-                Tell(string.Format("Myridas could not be removed from company {0}: the errors are written to the event log.", company));
+                Tell(string.Format("The SQL modules could not be removed from company {0}: the errors are written to the event log.", company));
         }
 
         #endregion Company
@@ -486,7 +488,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                 return;
             }
             bool switchedOff = Installer.AnyModulesBeenSwitchedOff();
-            if (switchedOff && MessageBox.Show("Some modules have been switched off. Their procedures will be removed and the remaining ones recreated. Continue?", "Myridas Installer", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            if (switchedOff && MessageBox.Show("Some modules have been switched off. Their procedures will be removed and the remaining ones recreated. Continue?", Caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
 
             int steps = Installer.MyridasModules.Length + 3;
             if (switchedOff)

@@ -342,6 +342,11 @@ namespace SqlServerStandIn
 
         internal void ExecuteProcedure(string name, List<KeyValuePair<string, object>> args, IResultSink sink)
         {
+            lock (engine.Gate) RunProcedure(name, args, sink);
+        }
+
+        void RunProcedure(string name, List<KeyValuePair<string, object>> args, IResultSink sink)
+        {
             string[] stored = null;
             using (SqliteCommand cmd = new SqliteCommand("SELECT params, body FROM __procedures WHERE name = @n", conn))
             {

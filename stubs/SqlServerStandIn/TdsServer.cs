@@ -245,9 +245,9 @@ namespace SqlServerStandIn
                 db.ExecuteBatch(text, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase), this);
                 reply.Done(0xFD, 0, 0xC1, 0);
             }
-            catch (SqlError e)
+            catch (Exception e)
             {
-                reply.Error(e.Number, e.Class, e.Message);
+                reply.Error(e);
                 reply.Done(0xFD, 0x02, 0xC1, 0);
             }
             Send(reply);
@@ -255,27 +255,27 @@ namespace SqlServerStandIn
 
         void Rpc(byte[] msg)
         {
-            RpcReader r = new RpcReader(msg, SkipAllHeaders(msg));
-            string proc;
-            ushort nameLength = r.UShort();
-            if (nameLength == 0xFFFF)
-            {
-                ushort id = r.UShort();
-                proc = id == 10 ? "sp_executesql" : "proc id " + id;
-            }
-            else proc = r.Chars(nameLength);
-            r.UShort();
-            List<KeyValuePair<string, object>> args = new List<KeyValuePair<string, object>>();
-            while (r.More)
-            {
-                string name = r.Chars(r.Byte());
-                r.Byte();
-                args.Add(new KeyValuePair<string, object>(name, r.Value()));
-            }
             reply = new TokenWriter(this);
             inProc = true;
             try
             {
+                RpcReader r = new RpcReader(msg, SkipAllHeaders(msg));
+                string proc;
+                ushort nameLength = r.UShort();
+                if (nameLength == 0xFFFF)
+                {
+                    ushort id = r.UShort();
+                    proc = id == 10 ? "sp_executesql" : "proc id " + id;
+                }
+                else proc = r.Chars(nameLength);
+                r.UShort();
+                List<KeyValuePair<string, object>> args = new List<KeyValuePair<string, object>>();
+                while (r.More)
+                {
+                    string name = r.Chars(r.Byte());
+                    r.Byte();
+                    args.Add(new KeyValuePair<string, object>(name, r.Value()));
+                }
                 if (proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
                 {
                     if (args.Count == 0) throw new SqlError(201, 16, "Procedure or function 'sp_executesql' expects parameter '@statement', which was not supplied.");
@@ -293,9 +293,9 @@ namespace SqlServerStandIn
                 reply.ReturnStatus(0);
                 reply.Done(0xFE, 0, 0xE0, 0);
             }
-            catch (SqlError e)
+            catch (Exception e)
             {
-                reply.Error(e.Number, e.Class, e.Message);
+                reply.Error(e);
                 reply.Done(0xFE, 0x02, 0xE0, 0);
             }
             Send(reply);
@@ -363,6 +363,12 @@ namespace SqlServerStandIn
             }
 
             internal void Error(int number, byte cls, string text) { Message(0xAA, number, cls, text); }
+
+            internal void Error(Exception e)
+            {
+                SqlError sql = e as SqlError;
+                Error(sql == null ? 50000 : sql.Number, sql == null ? (byte)16 : sql.Class, e.Message);
+            }
 
             internal void Info(int number, string text) { Message(0xAB, number, 0, text); }
 

@@ -1,6 +1,7 @@
 using System.Data;
 using System.Data.Odbc;
 using System.Linq;
+using Microsoft.Win32;
 using OBDAVIO.MyridasInstaller.V10;
 using Xunit;
 
@@ -10,8 +11,34 @@ namespace OBDAVIO.MyridasInstaller.Tests
     public class DataAccessTests
     {
         [Fact]
+        public void TermsAreShownUntilAccepted()
+        {
+            const string path = "SOFTWARE\\Trinity\\Myridas";
+            object before;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(path))
+            {
+                before = key.GetValue("Terms");
+                key.DeleteValue("Terms", false);
+            }
+            try
+            {
+                Assert.False(Installer.TermsDisplayedYet());
+                Installer.UpdateTermsRead();
+                Assert.True(Installer.TermsDisplayedYet());
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(path))
+                {
+                    if (before == null) key.DeleteValue("Terms", false); else key.SetValue("Terms", before);
+                }
+            }
+        }
+
+        [Fact]
         public void TestODBCAcceptsTheSaPasswordAndRefusesAWrongOne()
         {
+            Assert.Contains(StandIn.Dsn, Installer.GetSQLODBCDrivers());
             DataAccess.TestODBC(StandIn.Dsn, StandIn.Password);
 
             OdbcException refused = Assert.Throws<OdbcException>(() => DataAccess.TestODBC(StandIn.Dsn, StandIn.Password + "x"));

@@ -152,7 +152,8 @@ namespace OBDAVIO.MyridasInstaller.Tests
             string[] companies = Installer.GetCompaniesWhereMyridasInstalled();
             Assert.Equal(new[] { "TWO" }, companies);
             Installer.SetModules(StandIn.Modules());
-            Installer.Update(false, companies, Installer.SortUpgradeVersions(new[] { "10.0.1" }));
+            Assert.Equal(new[] { "9.5.0", "10.0.0", "10.0.1" }, Installer.SortUpgradeVersions(new[] { "10.0.1", "9.5.0", "10.0.0" }));
+            Installer.Update(false, companies, new[] { "10.0.1" });
 
             Assert.False(Installer.ErrorEncountered);
             Assert.True(StandIn.TableExists("TWO", "t_upgrade"));
