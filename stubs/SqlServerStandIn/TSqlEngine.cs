@@ -19,6 +19,8 @@ namespace SqlServerStandIn
     {
         readonly string folder;
         internal readonly object Gate = new object();
+        // The names in master's sysdatabases, kept here so that resolving a name reads no file.
+        readonly Dictionary<string, string> databases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         internal TSqlEngine(string folder)
         {
@@ -28,6 +30,9 @@ namespace SqlServerStandIn
             {
                 Run(c, "CREATE TABLE IF NOT EXISTS sysdatabases (name TEXT NOT NULL COLLATE NOCASE PRIMARY KEY)");
                 Run(c, "INSERT OR IGNORE INTO sysdatabases (name) VALUES ('master')");
+                using (SqliteCommand cmd = new SqliteCommand("SELECT name FROM sysdatabases", c))
+                using (SqliteDataReader r = cmd.ExecuteReader())
+                    while (r.Read()) databases[r.GetString(0)] = r.GetString(0);
             }
         }
 
@@ -50,11 +55,10 @@ namespace SqlServerStandIn
         /// <summary>The database's name as it was created, or null when there is none.</summary>
         internal string DatabaseName(string name)
         {
-            using (SqliteConnection c = Connect("master"))
-            using (SqliteCommand cmd = new SqliteCommand("SELECT name FROM sysdatabases WHERE name = @n", c))
+            lock (databases)
             {
-                cmd.Parameters.AddWithValue("@n", name);
-                return cmd.ExecuteScalar() as string;
+                string found;
+                return databases.TryGetValue(name, out found) ? found : null;
             }
         }
 
@@ -69,6 +73,7 @@ namespace SqlServerStandIn
                 cmd.Parameters.AddWithValue("@n", name);
                 cmd.ExecuteNonQuery();
             }
+            lock (databases) databases[name] = name;
         }
 
         internal TSqlSession Open(string name) { return new TSqlSession(this, name); }
