@@ -40,6 +40,17 @@ namespace OBDAVIO.MyridasInstaller.V10
             return textBox;
         }
 
+        private System.Windows.Forms.Button AddButton(System.Windows.Forms.Control parent, string text, int x, int y, int width, System.EventHandler click)
+        {
+            System.Windows.Forms.Button button = new System.Windows.Forms.Button();
+            button.Location = new System.Drawing.Point(x, y);
+            button.Size = new System.Drawing.Size(width, 24);
+            button.Text = text;
+            button.Click += click;
+            parent.Controls.Add(button);
+            return button;
+        }
+
         private System.Windows.Forms.Panel AddPanel()
         {
             System.Windows.Forms.Panel panel = new System.Windows.Forms.Panel();
@@ -91,12 +102,7 @@ namespace OBDAVIO.MyridasInstaller.V10
             this.txtPassword.PasswordChar = '*';
             AddLabel(this.pnlConnection, "Dynamics folder:", 0, 93, 150, 20);
             this.txtDynamicsDirectory = AddTextBox(this.pnlConnection, 160, 90, 300);
-            this.btnBrowse = new System.Windows.Forms.Button();
-            this.btnBrowse.Location = new System.Drawing.Point(470, 88);
-            this.btnBrowse.Size = new System.Drawing.Size(80, 24);
-            this.btnBrowse.Text = "Browse...";
-            this.btnBrowse.Click += new System.EventHandler(this.btnBrowse_Click);
-            this.pnlConnection.Controls.Add(this.btnBrowse);
+            this.btnBrowse = AddButton(this.pnlConnection, "Browse...", 470, 88, 80, new System.EventHandler(this.btnBrowse_Click));
             // 
             // pnlRegistration
             // 
@@ -129,12 +135,7 @@ namespace OBDAVIO.MyridasInstaller.V10
             this.lstCompanies.Location = new System.Drawing.Point(0, 0);
             this.lstCompanies.Size = new System.Drawing.Size(440, 290);
             this.pnlCompany.Controls.Add(this.lstCompanies);
-            this.btnRemove = new System.Windows.Forms.Button();
-            this.btnRemove.Location = new System.Drawing.Point(450, 0);
-            this.btnRemove.Size = new System.Drawing.Size(100, 24);
-            this.btnRemove.Text = "&Remove";
-            this.btnRemove.Click += new System.EventHandler(this.btnRemove_Click);
-            this.pnlCompany.Controls.Add(this.btnRemove);
+            this.btnRemove = AddButton(this.pnlCompany, "&Remove", 450, 0, 100, new System.EventHandler(this.btnRemove_Click));
             // 
             // pnlModules
             // 
@@ -163,24 +164,9 @@ namespace OBDAVIO.MyridasInstaller.V10
             // 
             // btnBack, btnNext, btnCancel
             // 
-            this.btnBack = new System.Windows.Forms.Button();
-            this.btnBack.Location = new System.Drawing.Point(316, 390);
-            this.btnBack.Size = new System.Drawing.Size(80, 26);
-            this.btnBack.Text = "< &Back";
-            this.btnBack.Click += new System.EventHandler(this.btnBack_Click);
-            this.Controls.Add(this.btnBack);
-            this.btnNext = new System.Windows.Forms.Button();
-            this.btnNext.Location = new System.Drawing.Point(402, 390);
-            this.btnNext.Size = new System.Drawing.Size(80, 26);
-            this.btnNext.Text = "&Next >";
-            this.btnNext.Click += new System.EventHandler(this.btnNext_Click);
-            this.Controls.Add(this.btnNext);
-            this.btnCancel = new System.Windows.Forms.Button();
-            this.btnCancel.Location = new System.Drawing.Point(492, 390);
-            this.btnCancel.Size = new System.Drawing.Size(80, 26);
-            this.btnCancel.Text = "Cancel";
-            this.btnCancel.Click += new System.EventHandler(this.btnCancel_Click);
-            this.Controls.Add(this.btnCancel);
+            this.btnBack = AddButton(this, "< &Back", 316, 390, 80, new System.EventHandler(this.btnBack_Click));
+            this.btnNext = AddButton(this, "&Next >", 402, 390, 80, new System.EventHandler(this.btnNext_Click));
+            this.btnCancel = AddButton(this, "Cancel", 492, 390, 80, new System.EventHandler(this.btnCancel_Click));
             // 
             // frmInstaller
             // 
