@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using Microsoft.Win32;
 using OBDAVIO.MyridasInstaller.V10;
 using OBDAVIO.MyridasInstaller.V10.Properties;
 using Xunit;
@@ -32,8 +33,20 @@ namespace OBDAVIO.MyridasInstaller.Tests
             string structure = StandIn.Fresh(ModuleScripts.Concat(new[] { "Modules\\Copy to eEntrprs\\Myridas.cnk", "dictionary" }).ToArray());
             Installer.DynamicsInstallationDirectory = Path.Combine(structure, "Dynamics");
             Directory.CreateDirectory(Installer.DynamicsInstallationDirectory);
-
-            StandIn.Install("TWO", 1, 4);
+            // The dictionary's copy is recorded in the registry: put back what this machine had.
+            string[] recorded = { "AppPath", "MyridasCNKDate", "MyridasCNKSize" };
+            object[] before;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Trinity\\Myridas")) before = recorded.Select(n => key.GetValue(n)).ToArray();
+            try
+            {
+                StandIn.Install("TWO", 1, 4);
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Trinity\\Myridas"))
+                    for (int i = 0; i < recorded.Length; i++)
+                        if (before[i] == null) key.DeleteValue(recorded[i], false); else key.SetValue(recorded[i], before[i]);
+            }
 
             Assert.True(Installer.ErrorEncountered);
             Assert.True(StandIn.TableExists("TWO", "t_m04"));
