@@ -197,6 +197,21 @@ namespace OBDAVIO.MyridasInstaller.Tests
         }
 
         [Fact]
+        public void MajorUpgradeFromTheShippedFilesFinishes()
+        {
+            StandIn.Fresh();
+            StandIn.Install("TWO");
+            SetInstalledVersion(9, 5, 0);
+
+            Installer.SetModules(StandIn.Modules());
+            Installer.Update(true, new[] { "TWO" }, new string[0]);
+
+            Assert.False(Installer.ErrorEncountered);
+            StandIn.Connect();
+            Assert.Equal("10.0.1", Installer.InstalledVersion);
+        }
+
+        [Fact]
         public void RemovingTheLastCompanyRemovesTheDynamicsTables()
         {
             StandIn.Fresh(ModuleScripts);

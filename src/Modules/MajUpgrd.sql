@@ -1,0 +1,1 @@
+-- Drops the modules' procedures, triggers and zDPs before a major upgrade recreates them. The shipped modules have none yet.
