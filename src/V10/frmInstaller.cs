@@ -257,6 +257,7 @@ namespace OBDAVIO.MyridasInstaller.V10
             if (blank == keys.Length)
             {
                 Installer.NoRegKeys = true;
+                Installer.DecryptedRegistrationKeys = new string[] { "", "", "", "", "" };
             }
             else
             {
