@@ -400,7 +400,10 @@ namespace OBDAVIO.MyridasInstaller.V10
             bool removed = Installer.RemoveCompany();
             Cursor = Cursors.Default;
             if (removed)
+            {
+                Installer.GetVersions(Settings.Default.Version);
                 MessageBox.Show(string.Format("The SQL modules were removed from company {0}.", company), Caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
             else
                 Tell(string.Format("The SQL modules could not be removed from company {0}: the errors are written to the event log.", company));
         }
