@@ -190,7 +190,7 @@ namespace OBDAVIO.MyridasInstaller.V10
             Installer.GetVersions(Settings.Default.Version);
 
             upgrading = false;
-            if (!Installer.NewInstall && Installer.InstalledVersion.Length > 0)
+            if (!Installer.NewInstall && Installer.ExtendedInstalledVersion > 0)
             {
                 if (Installer.ExtendedInstalledVersion > Installer.ExtendedInstallerVersion)
                 {
