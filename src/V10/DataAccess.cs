@@ -144,7 +144,7 @@ namespace OBDAVIO.MyridasInstaller.V10
             {
                 tConn.Open();
                 // BindDefaults runs before Grant. If BindDefaults throws, Grant is skipped, and
-                // errors from either procedure are discarded.
+                // the error of either procedure is written to the event log as an error.
                 tCommand.ExecuteScalar();
                 tCommand = new SqlCommand("obdavioSYSSP00000_Grant", tConn);
                 tCommand.CommandType = CommandType.StoredProcedure;
@@ -152,9 +152,9 @@ namespace OBDAVIO.MyridasInstaller.V10
                 tCommand.ExecuteScalar();
                 tConn.Close();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ignore
+                Installer.WriteEventLogError(string.Format("Error binding defaults and granting permissions in {0}: {1}", Company, ex.Message));
             }
             finally
             {

@@ -66,6 +66,19 @@ namespace OBDAVIO.MyridasInstaller.Tests
         }
 
         [Fact]
+        public void AFailedGrantIsReportedAsAnError()
+        {
+            StandIn.Fresh(ModuleScripts);
+            StandIn.Install("TWO");
+            Assert.False(Installer.ErrorEncountered);
+            DataAccess.WriteSQL("DROP PROCEDURE obdavioSYSSP00000_Grant", "TWO");
+
+            StandIn.Install("TWO", 1);
+
+            Assert.True(Installer.ErrorEncountered);
+        }
+
+        [Fact]
         public void ALaterCompanyGetsOnlyTheCompanyPartOfModule00()
         {
             StandIn.Fresh(ModuleScripts);
