@@ -1638,7 +1638,7 @@ namespace OBDAVIO.MyridasInstaller.V10
         {
             if (!MajUpgrade)
             {
-                if ((ModuleID == "00" && NewInstallToSelectedCompany == true) || ModuleID != "M00")
+                if ((ModuleID == "00" && NewInstallToSelectedCompany == true) || ModuleID != "00")
                 {
                     InstallEntity(ModuleID, Installer.InstallToCompany, InstallType.Tables, null);
                     InstallEntity(ModuleID, Installer.InstallToCompany, InstallType.Procs, null);

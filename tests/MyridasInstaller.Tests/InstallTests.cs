@@ -79,6 +79,21 @@ namespace OBDAVIO.MyridasInstaller.Tests
         }
 
         [Fact]
+        public void ReinstallingDynamicsLeavesTheCompanyPartOfModule00()
+        {
+            string structure = StandIn.Fresh(ModuleScripts);
+            StandIn.Install("TWO", 1);
+            // DYNAMICS loses its installation tables (rebuilt) while TWO keeps its own.
+            DataAccess.WriteSQL(File.ReadAllText(Path.Combine(structure, "Modules", "Uninstall.sql")), "DYNAMICS");
+
+            StandIn.Install("TWO");
+
+            Assert.False(Installer.ErrorEncountered);
+            Assert.Equal(1, Flag("TWO", "select Installed from obdavioCOMTB_Install_Modules where Module = 1"));
+            Assert.Equal(1, Flag("DYNAMICS", "select obdavioFLBO_Module_1 from obdavioSYSTB00000_Install where CMPANYID = 1"));
+        }
+
+        [Fact]
         public void ALaterCompanyGetsOnlyTheCompanyPartOfModule00()
         {
             StandIn.Fresh(ModuleScripts);
