@@ -1107,6 +1107,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                 {
                     StreamReader sr = new StreamReader(fi.OpenRead());
                     MajOneText = sr.ReadToEnd();
+                    sr.Close();
                 }
             }
 
@@ -1325,6 +1326,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                 {
                     StreamReader sr = new StreamReader(fi.OpenRead());
                     String MajOneText = sr.ReadToEnd();
+                    sr.Close();
 
                     //drop stored procedures for company db
                     Installer.OnSubModuleStart("Drop Procedures", Installer.InstallToCompany);
@@ -1397,6 +1399,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                             DataAccess.TurnOnAlternates( intATB, intFormID, Installer.InstallToCompany);
                         }
                     }
+                    sr.Close();
                 }
             }
             catch(Exception ex)
@@ -1446,6 +1449,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                 {
                     StreamReader sr = new StreamReader(fi.OpenRead());
                     String MajOneText = sr.ReadToEnd();
+                    sr.Close();
 
                     DataAccess.WriteSQL(MajOneText, Installer.InstallToCompany);
                     DataAccess.RemoveInstallRecord(Installer.InstallToCompany);
@@ -1568,6 +1572,7 @@ namespace OBDAVIO.MyridasInstaller.V10
             //install messages
             StreamReader sr = new StreamReader(String.Format("{0}{1}", Installer.InstallStructurePath, "\\Modules\\MSTR\\Add Messages.sql"));
             String MessageText = sr.ReadToEnd();
+            sr.Close();
 
             try
             {
@@ -1757,6 +1762,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                             Installer.WriteEventLogNoError(String.Format("Processing File: {0}", fis[i].FullName));
                             StreamReader sr = new StreamReader(fis[i].OpenRead());
                             String MessageText = sr.ReadToEnd();
+                            sr.Close();
 
                             DataAccess.WriteSQL(MessageText, Company);
 
