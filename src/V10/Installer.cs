@@ -478,6 +478,10 @@ namespace OBDAVIO.MyridasInstaller.V10
             {
                 return false;
             }
+            finally
+            {
+                rk.Close();
+            }
         }
 
         internal static Boolean IsWithinUpgradePath(String EarlistUpgradeVersion)
@@ -734,6 +738,7 @@ namespace OBDAVIO.MyridasInstaller.V10
             catch (Exception)
             {
             }
+            if (rk != null) rk.Close();
 
             //now compare the registry to the CNK on this machine
             FileInfo fi = new FileInfo(String.Format("{0}{1}", InstallStructurePath, ("\\Modules\\Copy to eEntrprs\\Myridas.cnk")));
@@ -762,12 +767,14 @@ namespace OBDAVIO.MyridasInstaller.V10
 
         internal static String GetInstallPath()
         {
+            RegistryKey rk = null;
             try
             {
                 //read registry to see if a dictionary path has been previously specified
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Trinity\\Myridas");
+                rk = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Trinity\\Myridas");
                 if (rk == null  || rk.GetValue("AppPath") == null)
                 {
+                    if (rk != null) rk.Close();
                     //try the Dynamics Registry key
                     rk = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Business Solutions\\Great Plains\\DEFAULT\\SETUP");
                     if (rk == null)
@@ -787,6 +794,10 @@ namespace OBDAVIO.MyridasInstaller.V10
             catch (Exception)
             {
                 return "";
+            }
+            finally
+            {
+                if (rk != null) rk.Close();
             }
 
         }
@@ -825,6 +836,7 @@ namespace OBDAVIO.MyridasInstaller.V10
 
             if (rk.ValueCount == 0) //empty key
             {
+                rk.Close();
                 return null;
             }
 
@@ -845,6 +857,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                 {
                 }
             }
+            rk.Close();
 
             //no sql drivers found
             if (al.Count == 0)
