@@ -1,1 +1,1 @@
--- Drops the modules' procedures, triggers and zDPs before a major upgrade recreates them. The shipped modules have none yet; module 00's procedures replace themselves when recreated.
+-- Drops the modules' procedures, triggers and zDPs before a major upgrade recreates them. The shipped modules have none yet.

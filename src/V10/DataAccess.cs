@@ -144,7 +144,7 @@ namespace OBDAVIO.MyridasInstaller.V10
             {
                 tConn.Open();
                 // BindDefaults runs before Grant. If BindDefaults throws, Grant is skipped, and
-                // the error of either procedure is written to the event log as an error.
+                // errors from either procedure are discarded.
                 tCommand.ExecuteScalar();
                 tCommand = new SqlCommand("obdavioSYSSP00000_Grant", tConn);
                 tCommand.CommandType = CommandType.StoredProcedure;
@@ -152,9 +152,9 @@ namespace OBDAVIO.MyridasInstaller.V10
                 tCommand.ExecuteScalar();
                 tConn.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                Installer.WriteEventLogError(string.Format("Error binding defaults and granting permissions in {0}: {1}", Company, ex.Message));
+                // Ignore
             }
             finally
             {

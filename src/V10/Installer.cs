@@ -1412,7 +1412,6 @@ namespace OBDAVIO.MyridasInstaller.V10
                             DataAccess.TurnOnAlternates( intATB, intFormID, Installer.InstallToCompany);
                         }
                     }
-                    sr.Close();
                 }
             }
             catch(Exception ex)

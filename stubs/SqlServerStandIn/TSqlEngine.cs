@@ -2,9 +2,8 @@
 // Keeps each database in a SQLite file of the data folder (master holds sysdatabases) and runs
 // the T-SQL that the installer and its module scripts send: IF [NOT] EXISTS / ELSE with BEGIN ...
 // END blocks, several statements without separators, CREATE/DROP TABLE and PROCEDURE, EXEC, USE,
-// CREATE DATABASE, GRANT (checked, not kept), and SELECT/INSERT/UPDATE/DELETE rewritten where
-// T-SQL differs from SQLite (TOP, ISNULL, column = value select items, DELETE t FROM t AS x JOIN
-// ..., db..table names).
+// CREATE DATABASE, and SELECT/INSERT/UPDATE/DELETE rewritten where T-SQL differs from SQLite
+// (TOP, ISNULL, column = value select items, DELETE t FROM t AS x JOIN ..., db..table names).
 // Anything else fails with an error.
 using System;
 using System.Collections.Generic;
@@ -299,7 +298,6 @@ namespace SqlServerStandIn
                     else if (k.Up == "SET") part = first == "UPDATE" && !seenSet;
                     else if (k.Up == "IF") part = prev == "TABLE" || prev == "PROCEDURE" || prev == "PROC" || prev == "VIEW";
                     else if (k.Up == "ELSE" && cases > 0) part = true;
-                    if (first == "GRANT" && (prev == "GRANT" || s[s.Count - 1].Is(","))) part = true;
                     if (!part) break;
                     if (k.Up == "SELECT") seenSelect = true;
                     if (k.Up == "SET") seenSet = true;
@@ -448,21 +446,6 @@ namespace SqlServerStandIn
                     cmd.Parameters.AddWithValue("@n", name);
                     if (cmd.ExecuteNonQuery() == 0 && !ifExists)
                         throw new SqlError(3701, 11, string.Format("Cannot drop the procedure '{0}', because it does not exist or you do not have permission.", name));
-                }
-                return;
-            }
-            if (first == "GRANT")
-            {
-                // SQLite keeps no rights: a grant checks that its object exists and keeps nothing.
-                at = t.FindIndex(x => x.Is("ON")) + 1;
-                if (at == 0) throw Unsupported(t);
-                string name = Parser.ObjectName(t, ref at);
-                if (at >= t.Count || !t[at].Is("TO")) throw Unsupported(t);
-                using (SqliteCommand cmd = new SqliteCommand("SELECT (SELECT count(*) FROM sqlite_master WHERE name = @n COLLATE NOCASE) + (SELECT count(*) FROM __procedures WHERE name = @n)", conn))
-                {
-                    cmd.Parameters.AddWithValue("@n", name);
-                    if (Convert.ToInt64(cmd.ExecuteScalar()) == 0)
-                        throw new SqlError(15151, 16, string.Format("Cannot find the object '{0}', because it does not exist or you do not have permission.", name));
                 }
                 return;
             }

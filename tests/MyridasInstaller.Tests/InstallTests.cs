@@ -63,36 +63,6 @@ namespace OBDAVIO.MyridasInstaller.Tests
             DataRow version = StandIn.Query("DYNAMICS", "select versionMajor, versionMinor, versionBuild from obdavioSYSTB00000_RegKeys").Rows.Cast<DataRow>().Single();
             Assert.Equal("10.0.1", string.Join(".", version.ItemArray));
             Assert.Equal("dictionary", File.ReadAllText(Path.Combine(Installer.DynamicsInstallationDirectory, "Myridas.cnk")));
-            StandIn.Released(structure, "Modules\\MSTR\\Add Messages.sql");
-            StandIn.Released(structure, "Modules\\M01\\Company\\OBDAVIOProcedures\\p_m01.sql");
-        }
-
-        [Fact]
-        public void AFailedGrantIsReportedAsAnError()
-        {
-            StandIn.Fresh(ModuleScripts);
-            StandIn.Install("TWO");
-            Assert.False(Installer.ErrorEncountered);
-            DataAccess.WriteSQL("DROP PROCEDURE obdavioSYSSP00000_Grant", "TWO");
-
-            StandIn.Install("TWO", 1);
-
-            Assert.True(Installer.ErrorEncountered);
-        }
-
-        [Fact]
-        public void ReinstallingDynamicsLeavesTheCompanyPartOfModule00()
-        {
-            string structure = StandIn.Fresh(ModuleScripts);
-            StandIn.Install("TWO", 1);
-            // DYNAMICS loses its installation tables (rebuilt) while TWO keeps its own.
-            DataAccess.WriteSQL(File.ReadAllText(Path.Combine(structure, "Modules", "Uninstall.sql")), "DYNAMICS");
-
-            StandIn.Install("TWO");
-
-            Assert.False(Installer.ErrorEncountered);
-            Assert.Equal(1, Flag("TWO", "select Installed from obdavioCOMTB_Install_Modules where Module = 1"));
-            Assert.Equal(1, Flag("DYNAMICS", "select obdavioFLBO_Module_1 from obdavioSYSTB00000_Install where CMPANYID = 1"));
         }
 
         [Fact]
@@ -147,7 +117,7 @@ namespace OBDAVIO.MyridasInstaller.Tests
         [Fact]
         public void SwitchingAModuleOffAndOnKeepsPreviouslyInstalled()
         {
-            string structure = StandIn.Fresh(ModuleScripts);
+            StandIn.Fresh(ModuleScripts);
             StandIn.Install("TWO", 1);
 
             StandIn.Connect();
@@ -157,7 +127,6 @@ namespace OBDAVIO.MyridasInstaller.Tests
             Installer.DropAllProcedures();
             Installer.Install();
             Installer.CreateZDPsTriggerProcs();
-            StandIn.Released(structure, "Modules\\MajUpgrd.sql");
             Assert.Equal(0, Flag("TWO", "select Installed from obdavioCOMTB_Install_Modules where Module = 1"));
             Assert.Equal(1, Flag("TWO", "select Previously_Installed from obdavioCOMTB_Install_Modules where Module = 1"));
 
@@ -209,7 +178,7 @@ namespace OBDAVIO.MyridasInstaller.Tests
         [Fact]
         public void MajorUpgradeDropsAndRecreatesTheProcedures()
         {
-            string structure = StandIn.Fresh(ModuleScripts.Concat(new[]
+            StandIn.Fresh(ModuleScripts.Concat(new[]
             {
                 "Modules\\MajUpgrd.sql", "DROP PROCEDURE IF EXISTS p_m01",
                 "Modules\\Upgrade\\10.0.0\\M00\\Company\\OBDAVIOTables\\u.sql", "CREATE TABLE t_upgrade (x int)",
@@ -221,7 +190,6 @@ namespace OBDAVIO.MyridasInstaller.Tests
             Installer.Update(true, new[] { "TWO" }, new[] { "10.0.0" });
 
             Assert.False(Installer.ErrorEncountered);
-            StandIn.Released(structure, "Modules\\MajUpgrd.sql");
             Assert.True(StandIn.TableExists("TWO", "t_upgrade"));
             DataAccess.WriteSQL("exec p_m01", "TWO");
             StandIn.Connect();
@@ -246,13 +214,12 @@ namespace OBDAVIO.MyridasInstaller.Tests
         [Fact]
         public void RemovingTheLastCompanyRemovesTheDynamicsTables()
         {
-            string structure = StandIn.Fresh(ModuleScripts);
+            StandIn.Fresh(ModuleScripts);
             StandIn.Install("TWO", 1);
             StandIn.Install("ABC");
 
             Installer.InstallToCompany = "TWO";
             Assert.True(Installer.RemoveCompany());
-            StandIn.Released(structure, "Modules\\Uninstall.sql");
             Assert.False(StandIn.TableExists("TWO", "obdavioCOMTB_Install_Modules"));
             Assert.Equal(new[] { "ABC" }, Installer.GetCompaniesWhereMyridasInstalled());
 

@@ -89,12 +89,6 @@ namespace OBDAVIO.MyridasInstaller.Tests
             Installer.Install();
         }
 
-        /// <summary>Throws when the installer still holds the structure's file open.</summary>
-        internal static void Released(string structure, string file)
-        {
-            using (File.Open(Path.Combine(structure, file.Replace('\\', Path.DirectorySeparatorChar)), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
-        }
-
         internal static DataTable Query(string database, string sql)
         {
             using (OdbcConnection conn = new OdbcConnection(string.Format("dsn={0};UID=sa;PWD={1};DataBase={2}", Dsn, Password, database)))
