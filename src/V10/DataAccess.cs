@@ -275,12 +275,10 @@ namespace OBDAVIO.MyridasInstaller.V10
             // is formatted into the column name, so it must match an existing obdavioFLBO_Module_
             // column or the query fails.
             OdbcCommand tCommand = obdavioODBCCommand(string.Format("select isnull(count(*),0) from obdavioSYSTB00000_Install as INST inner join SY01500 as SYS on INST.CMPANYID = SYS.CMPANYID WHERE SYS.INTERID <> ? and obdavioFLBO_Module_{0} = 1", ModuleID), CommandType.Text, new OdbcParameter[] { TextParameter(CompanyChecking) }, tConn);
-            int tVal = 0;
             try
             {
                 tConn.Open();
-                tVal = (int)tCommand.ExecuteScalar();
-                return (tVal > 0 ? true : false);
+                return (int)tCommand.ExecuteScalar() > 0;
             }
             finally
             {
@@ -608,7 +606,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                 {
                     // Turn the modules 'on'
                     if (Modules[i].FinallyOn)
-                        tCommand = obdavioODBCCommand(string.Format("if exists(select Module from obdavioCOMTB_Install_Modules where Module = {0}) begin update obdavioCOMTB_Install_Modules set Installed = {1}, Previously_Installed = {3} where Module = {0} end else begin insert into obdavioCOMTB_Install_Modules select {0}, {1}, {2} end", Modules[i].ModuleID.ToString(), (Modules[i].FinallyOn ? "1" : "0"), (Modules[i].FinallyOn ? "1" : "0"), (Modules[i].FinallyOn ? "1" : "1")), tConn);
+                        tCommand = obdavioODBCCommand(string.Format("if exists(select Module from obdavioCOMTB_Install_Modules where Module = {0}) begin update obdavioCOMTB_Install_Modules set Installed = {1}, Previously_Installed = {3} where Module = {0} end else begin insert into obdavioCOMTB_Install_Modules select {0}, {1}, {2} end", Modules[i].ModuleID.ToString(), (Modules[i].FinallyOn ? "1" : "0"), (Modules[i].FinallyOn ? "1" : "0"), "1"), tConn);
                     else
                         tCommand = obdavioODBCCommand(string.Format("if exists(select Module from obdavioCOMTB_Install_Modules where Module = {0}) begin update obdavioCOMTB_Install_Modules set Installed = {1} where Module = {0} end else begin insert into obdavioCOMTB_Install_Modules select {0}, {1}, {2} end", Modules[i].ModuleID.ToString(), (Modules[i].FinallyOn ? "1" : "0"), (Modules[i].FinallyOn ? "1" : "0")), tConn);
 

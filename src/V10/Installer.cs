@@ -567,7 +567,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                 {
                     if (event_log != null)
                     {
-                        ((IDisposable)event_log).Dispose();
+                        event_log.Dispose();
                         event_log = null;
                     }
                 }
@@ -850,7 +850,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                     //if it contains SQL - its probably a driver - could be anything
                     if (rk.GetValue(strKeys[i]).ToString().Contains("SQL"))
                     {
-                        al.Add(strKeys[i].ToString());
+                        al.Add(strKeys[i]);
                     }
                 }
                 catch (Exception)
@@ -921,7 +921,7 @@ namespace OBDAVIO.MyridasInstaller.V10
             }
             if (dt != null)
             {
-                ((IDisposable)dt).Dispose();
+                dt.Dispose();
                 dt = null;
             }
 
@@ -1113,7 +1113,7 @@ namespace OBDAVIO.MyridasInstaller.V10
                 FileInfo fi = new FileInfo(String.Format("{0}\\Modules\\MajUpgrd.sql", InstallStructurePath));
                 if (!fi.Exists)
                 {
-                    Installer.WriteEventLogError(String.Format("Unable to locate the MajUpgrd.sql file"));
+                    Installer.WriteEventLogError("Unable to locate the MajUpgrd.sql file");
                     return;
                 }
                 else
@@ -1565,7 +1565,7 @@ namespace OBDAVIO.MyridasInstaller.V10
             {
                 try
                 {
-                    Installer.OnCurrentActionChange(String.Format("Updating Registration details", Installer.InstallToCompany));
+                    Installer.OnCurrentActionChange("Updating Registration details");
                     DataAccess.UpdateRegistrationKeys(Installer.RegistrationCompanyName, Installer.RegistrationNumberOfUsers, Installer.EncryptedRegistrationKeys[0], Installer.EncryptedRegistrationKeys[1], Installer.EncryptedRegistrationKeys[2], Installer.EncryptedRegistrationKeys[3], Installer.EncryptedRegistrationKeys[4], Convert.ToInt16(InstallVersion[0]), Convert.ToInt16(InstallVersion[1]), Convert.ToInt16(InstallVersion[2]));
                 }
                 catch (Exception ex)
