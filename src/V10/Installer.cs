@@ -1460,16 +1460,16 @@ namespace OBDAVIO.MyridasInstaller.V10
                 try
                 {
                     StreamReader sr = new StreamReader(fi.OpenRead());
-                    String MajOneText = sr.ReadToEnd();
+                    String UninstallText = sr.ReadToEnd();
                     sr.Close();
 
-                    DataAccess.WriteSQL(MajOneText, Installer.InstallToCompany);
+                    DataAccess.WriteSQL(UninstallText, Installer.InstallToCompany);
                     DataAccess.RemoveInstallRecord(Installer.InstallToCompany);
 
                     //if number of installations = 0 then uninstall stuff from dynamics as well
                     if (DataAccess.NumberOfInstallations() == 0)
                     {
-                        DataAccess.WriteSQL(MajOneText, "DYNAMICS");
+                        DataAccess.WriteSQL(UninstallText, "DYNAMICS");
                     }
                 }
                 catch (Exception ex)
@@ -1773,10 +1773,10 @@ namespace OBDAVIO.MyridasInstaller.V10
                             Installer.OnCurrentActionChange(fis[i].FullName);
                             Installer.WriteEventLogNoError(String.Format("Processing File: {0}", fis[i].FullName));
                             StreamReader sr = new StreamReader(fis[i].OpenRead());
-                            String MessageText = sr.ReadToEnd();
+                            String ScriptText = sr.ReadToEnd();
                             sr.Close();
 
-                            DataAccess.WriteSQL(MessageText, Company);
+                            DataAccess.WriteSQL(ScriptText, Company);
 
                         }
                     }
