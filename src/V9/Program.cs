@@ -11,7 +11,7 @@ namespace OBDAVIO.MyridasInstaller.V9
         /// The main entry point for the application.
         /// </summary>
         [STAThread]
-        static void Main(params string[] Switches)
+        static void Main(string[] Switches)
         {
             if (Switches != null && Switches.Length > 0)
             {
